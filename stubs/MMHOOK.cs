@@ -39,11 +39,11 @@ namespace MMHOOK
         // Each hook gets the chain so far as its orig.
         private void Rebuild()
         {
+            ParameterExpression[] args = typeof(TOrig).GetMethod("Invoke").GetParameters()
+                .Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
             Call = body;
             foreach (THook hook in hooks)
             {
-                ParameterExpression[] args = typeof(TOrig).GetMethod("Invoke").GetParameters()
-                    .Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
                 Call = Expression.Lambda<TOrig>(
                     Expression.Invoke(Expression.Constant(hook), args.Prepend<Expression>(Expression.Constant(Call))), args).Compile();
             }
