@@ -48,7 +48,7 @@ namespace PersonalBalancePatch.Changes.Items.SingularityBand
         private static void CharacterBody_AddTimedBuff_BuffDef_float(On.RoR2.CharacterBody.orig_AddTimedBuff_BuffDef_float orig,
             CharacterBody self, BuffDef buffDef, float duration)
         {
-            if(buffDef == RoR2.DLC1Content.Buffs.ElementalRingVoidCooldown && duration > 13f)
+            if(buffDef == RoR2.DLC1Content.Buffs.ElementalRingVoidCooldown && duration > VanillaRechargeSeconds)
             {
                 return;
             }
