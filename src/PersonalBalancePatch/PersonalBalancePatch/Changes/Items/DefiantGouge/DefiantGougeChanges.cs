@@ -130,7 +130,7 @@ namespace PersonalBalancePatch.Changes.Items.DefiantGouge
                 subjectAsCharacterBody = body
             };
             msg.baseToken = "PERSONALBALANCEPATCH_GOUGE_WRONG_GOD";
-            global::RoR2.Chat.SendBroadcastChat(msg);
+            Chat.SendBroadcastChat(msg);
 
             GameObject encounterPrefab = LegacyResourcesAPI.Load<GameObject>(
                 "Prefabs/NetworkedObjects/Encounters/MonstersOnShrineUseEncounter");

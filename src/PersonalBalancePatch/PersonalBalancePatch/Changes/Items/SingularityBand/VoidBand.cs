@@ -48,11 +48,11 @@ namespace PersonalBalancePatch.Changes.Items.SingularityBand
         private static void CharacterBody_AddTimedBuff_BuffDef_float(On.RoR2.CharacterBody.orig_AddTimedBuff_BuffDef_float orig,
             CharacterBody self, BuffDef buffDef, float duration)
         {
-            if(buffDef == RoR2.DLC1Content.Buffs.ElementalRingVoidCooldown && duration > VanillaRechargeSeconds)
+            if(buffDef == DLC1Content.Buffs.ElementalRingVoidCooldown && duration > VanillaRechargeSeconds)
             {
                 return;
             }
-            orig.Invoke(self, buffDef, duration);
+            orig(self, buffDef, duration);
         }
 
         // -----------------------------------------------------------------
